@@ -56,7 +56,7 @@ namespace Welvidor.BelviLix.Trace
 				{
 					// Parameter 1 is the indent setting; ShowLevel, ShowThreadID, ShowDate and
 					// ShowTime use 2 to 5 in the same call.
-					TraceConfigure(xc.MarshalAs( traceid ), 1, value);
+					TraceConfigure(xc.MarshalAs( traceid ), (uint)MTraceConfigure.Indent, value);
 				}
 			}
 		}
@@ -66,7 +66,7 @@ namespace Welvidor.BelviLix.Trace
 			{
 				using (MarshalContext xc = new MarshalContext())
 				{
-					TraceConfigure(xc.MarshalAs( traceid ), 2, value);
+					TraceConfigure(xc.MarshalAs( traceid ), (uint)MTraceConfigure.ShowLevel, value);
 				}
 			}
 		}
@@ -77,7 +77,7 @@ namespace Welvidor.BelviLix.Trace
 				using (MarshalContext xc = new MarshalContext())
 				{
 				
-					TraceConfigure(xc.MarshalAs( traceid ), 3, value);
+					TraceConfigure(xc.MarshalAs( traceid ), (uint)MTraceConfigure.ShowThreadID, value);
 				}
 			}
 		}
@@ -87,7 +87,7 @@ namespace Welvidor.BelviLix.Trace
 			{
 				using (MarshalContext xc = new MarshalContext())
 				{
-					TraceConfigure(xc.MarshalAs( traceid ), 4, value);
+					TraceConfigure(xc.MarshalAs( traceid ), (uint)MTraceConfigure.ShowDate, value);
 				}
 			}
 		}
@@ -97,7 +97,7 @@ namespace Welvidor.BelviLix.Trace
 			{
 				using (MarshalContext xc = new MarshalContext())
 				{
-					TraceConfigure(xc.MarshalAs( traceid ), 5, value);
+					TraceConfigure(xc.MarshalAs( traceid ), (uint)MTraceConfigure.ShowTime, value);
 				}
 			}
 		}
