@@ -215,21 +215,13 @@ namespace Welvidor.BelviLix.Trace
 		{
 			WriteLine(Note, msg);
 		}
-		// Error
 		public static readonly MTraceLevel Error = MTraceLevel.Error;
-		// Warning
 		public static readonly MTraceLevel Warning = MTraceLevel.Warning;
-		// Note
 		public static readonly MTraceLevel Note = MTraceLevel.Note;
-		// Indent
 		public static readonly MTraceConfigure indent = MTraceConfigure.Indent;
-		// ShowLevel
 		public static readonly MTraceConfigure showLevel = MTraceConfigure.ShowLevel;
-		// ShowThreadID
 		public static readonly MTraceConfigure showThreadID = MTraceConfigure.ShowThreadID;
-		// ShowDate
 		public static readonly MTraceConfigure showDate = MTraceConfigure.ShowDate;
-		// ShowTime
 		public static readonly MTraceConfigure showTime = MTraceConfigure.ShowTime;
 	}
 
@@ -271,22 +263,17 @@ namespace Welvidor.BelviLix.Trace
 			// A null method yields an empty name instead of throwing.
 			if (method == null)
 			{
-				GC.KeepAlive(this);
 				return String.Empty;
 			}
 
 			if( sm_funcNames == null )
 				sm_funcNames = new Dictionary<MethodBase, string>();
 
-			funcName = null;
 			// An empty cached name is treated as a miss and rebuilt.
 			if( sm_funcNames.TryGetValue( method, out funcName ) && !String.IsNullOrEmpty(funcName) )
 			{
-				GC.KeepAlive(this);
 				return funcName;
 			}
-
-			funcName = null;
 
 			StringBuilder methodNameBuilder;
 			string typeName = null;
@@ -311,14 +298,13 @@ namespace Welvidor.BelviLix.Trace
 			if( !String.IsNullOrEmpty(funcName) )
 				sm_funcNames[method] = funcName;
 
-			GC.KeepAlive(this);
 			return funcName;
 		}
 
 		/// <summary>
 		/// Cleanup runs only on an explicit Dispose; a false disposing does nothing.
 		/// </summary>
-		protected virtual void Dispose( [MarshalAs(UnmanagedType.U1)] bool disposing )
+		protected virtual void Dispose( bool disposing )
 		{
 			if (disposing)
 			{
@@ -331,7 +317,6 @@ namespace Welvidor.BelviLix.Trace
 			Dispose( true );
 			// Suppresses finalization after an explicit Dispose.
 			GC.SuppressFinalize( this );
-			GC.KeepAlive( this );
 		}
 
 		/// <summary>
